@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The plug-in loads once per process, as in the game: every test shares the world that the example's own code sets up.
+static class World
+{
+    public static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "conveyor-tests-" + Guid.NewGuid());
+    public static readonly string ConfigAtLoad;
+
+    static World()
+    {
+        Paths.ConfigPath = ConfigDir;
+        Host.LoadPlugin();
+        ConfigAtLoad = Config;
+        Host.SetUpGame(credits: 0);
+        Host.SetUpCompany();
+        Host.SetUpCrew();
+        Host.Frames(1);
+    }
+
+    public static void Load() { } // the first call runs the static constructor
+
+    public static string Config => File.ReadAllText(Path.Combine(ConfigDir, "companyconveyor.cfg"));
+    public static UnlockableItem Upgrade => Host.Round.unlockablesList.unlockables.Single(u => u.unlockableName == "Conveyor Belt");
+
+    // Back in the ship phase, which removes the belt and turns it on.
+    public static void Leave()
+    {
+        Host.Round.inShipPhase = true;
+        Host.Frames(1);
+    }
+
+    // The belt bought, the ship landed at the Company, and a frame to build the belt afresh.
+    public static void AtCompany()
+    {
+        Leave();
+        Upgrade.hasBeenUnlockedByPlayer = true;
+        Host.Round.currentLevel.sceneName = "CompanyBuilding";
+        SceneManager.LoadScene("CompanyBuilding");
+        Host.Round.inShipPhase = false;
+        Host.Round.shipHasLanded = true;
+        Host.Frames(1);
+    }
+
+    public static Vector3 BedCenter => Host.BeltParts("Strip")[0].GetComponent<Renderer>().bounds.center;
+    public static float StripeOffset => Host.BedMaterial.GetTextureOffset("_BaseColorMap").y;
+}
