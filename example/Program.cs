@@ -106,6 +106,8 @@ public static class Host
     public static GameObject Belt => GameObject.Find("CompanyConveyor");
     public static InteractTrigger BeltSwitch => Belt.GetComponentsInChildren<InteractTrigger>().Single();
     public static Material BedMaterial => Belt.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "Strip").sharedMaterial;
+    public static Vector2 StripeOffset => BedMaterial.GetTextureOffset("_BaseColorMap");
+    public static Vector3 BedCenter => BeltParts("Strip")[0].GetComponent<Renderer>().bounds.center;
     public static Transform[] BeltParts(string name) => Belt.GetComponentsInChildren<Transform>().Where(t => t.parent == Belt.transform && t.name == name).ToArray();
     public static AudioSource[] Hums => BeltParts("Hum").Select(h => h.GetComponent<AudioSource>()).ToArray();
 
@@ -137,13 +139,13 @@ public static class Host
         Console.WriteLine($"  built: {BeltParts("Strip").Length} strips (bed and two rails), {BeltParts("Cube").Length} legs " +
                           $"{BeltParts("Cube").Min(l => l.localScale.y):F2} to {BeltParts("Cube").Max(l => l.localScale.y):F2} m long, {Hums.Count(h => h.isPlaying)} hums playing, " +
                           $"a post, and a switch: \"{BeltSwitch.hoverTip}\"");
-        var offset = BedMaterial.GetTextureOffset("_BaseColorMap");
+        var offset = StripeOffset;
         Frames(60);
-        Console.WriteLine($"  stripes' offset {offset} -> {BedMaterial.GetTextureOffset("_BaseColorMap")} in one second");
+        Console.WriteLine($"  stripes' offset {offset} -> {StripeOffset} in one second");
 
         Console.WriteLine("J4 The landed position");
         Console.WriteLine("  " + File.ReadAllLines(config).First(l => l.StartsWith("LandedShip")));
-        var bed = BeltParts("Strip")[0].GetComponent<Renderer>().bounds.center;
+        var bed = BedCenter;
         Round.inShipPhase = true;
         Frames(1);
         Console.WriteLine($"  back in the ship phase: {(Belt ? "still built" : "gone")}");
@@ -151,7 +153,7 @@ public static class Host
         Round.shipHasLanded = false;
         Ship.position += Vector3.up * 30f;
         Frames(1);
-        Console.WriteLine($"  arriving, ship in the air at {Ship.position}: bed at {BeltParts("Strip")[0].GetComponent<Renderer>().bounds.center}, landed it was at {bed}");
+        Console.WriteLine($"  arriving, ship in the air at {Ship.position}: bed at {BedCenter}, landed it was at {bed}");
         Ship.position -= Vector3.up * 30f;
         Round.shipHasLanded = true;
 

@@ -30,9 +30,9 @@ public class BeltTests
         Assert.Single(Host.BeltParts("Cylinder"));
         Assert.Equal(2, Host.Hums.Count(h => h.isPlaying && h.loop));
         Assert.Equal("Switch conveyor belt : [LMB]", Host.BeltSwitch.hoverTip);
-        var offset = World.StripeOffset;
+        var offset = Host.StripeOffset.y;
         Host.Frames(60);
-        Assert.Equal(Plugin.Speed.Value / 0.5f, World.StripeOffset - offset, 0.01f);
+        Assert.Equal(Plugin.Speed.Value / 0.5f, Host.StripeOffset.y - offset, 0.01f);
 
         World.Leave();
         Assert.False(Host.Belt);
@@ -64,7 +64,7 @@ public class BeltTests
         World.AtCompany();
         Assert.Equal(Landed, Plugin.LandedShip.Value);
         Assert.Contains("LandedShip = " + Landed, World.Config);
-        var bed = World.BedCenter;
+        var bed = Host.BedCenter;
         Host.Ship.position += Vector3.up;
         Host.Frames(1);
         Assert.Equal(Landed, Plugin.LandedShip.Value);
@@ -73,7 +73,7 @@ public class BeltTests
         Host.Round.inShipPhase = Host.Round.shipHasLanded = false;
         Host.Ship.position += Vector3.up * 30f;
         Host.Frames(1);
-        Assert.Equal(bed.ToString(), World.BedCenter.ToString());
+        Assert.Equal(bed.ToString(), Host.BedCenter.ToString());
         Host.Ship.position -= Vector3.up * 31f;
     }
 

@@ -76,12 +76,12 @@ public class RidingTests
 
         Use();
         Assert.Equal(("CompanyConveyor.State", (ulong?)null, (byte)0), (host.sent.Last().name, host.sent.Last().to, host.sent.Last().data[0]));
-        var (at, offset) = (item.transform.position, World.StripeOffset);
+        var (at, offset) = (item.transform.position, Host.StripeOffset.y);
         Host.Frames(30);
-        Assert.Equal((at, offset, false, 1), (item.transform.position, World.StripeOffset, Host.Hums.Any(h => h.isPlaying), clicks.Count));
+        Assert.Equal((at, offset, false, 1), (item.transform.position, Host.StripeOffset.y, Host.Hums.Any(h => h.isPlaying), clicks.Count));
         Use();
         Host.Frames(30);
-        Assert.True(Running() && !item.transform.position.Equals(at) && World.StripeOffset > offset && clicks.Count == 2);
+        Assert.True(Running() && !item.transform.position.Equals(at) && Host.StripeOffset.y > offset && clicks.Count == 2);
 
         var client = new GameObject("Client").AddComponent<NetworkManager>();
         client.StartClient();
@@ -103,7 +103,6 @@ public class RidingTests
 
         Use();
         World.AtCompany(); // leaving resets it to on
-        Host.Frames(1);
         Assert.True(Running());
         UnityEngine.Object.Destroy(item.gameObject);
         UnityEngine.Object.Destroy(client.gameObject);

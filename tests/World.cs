@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -48,7 +47,4 @@ static class World
         Host.Round.shipHasLanded = true;
         Host.Frames(1);
     }
-
-    public static Vector3 BedCenter => Host.BeltParts("Strip")[0].GetComponent<Renderer>().bounds.center;
-    public static float StripeOffset => Host.BedMaterial.GetTextureOffset("_BaseColorMap").y;
 }
