@@ -20,8 +20,8 @@ internal static class Belt
     // The switch's panel as it is cloned together from the source panel's parts.
     sealed class PanelCopy
     {
-        public Transform pT;
-        public Vector3 pScale;
+        public Transform model;
+        public Vector3 modelScale;
         public GameObject holder;
         public Transform panel;
         public Vector3 mid;
@@ -30,7 +30,7 @@ internal static class Belt
         public Material black;
 
         // `t`'s position in the panel model's local space, scaled.
-        public Vector3 ModelLocal(Transform t) => Vector3.Scale(pT.InverseTransformPoint(t.position), pScale);
+        public Vector3 ModelLocal(Transform t) => Vector3.Scale(model.InverseTransformPoint(t.position), modelScale);
 
         // A copy of `o` on the panel, stripped of its network parts: either only the clickable trigger or only the looks.
         public GameObject Clone(GameObject o, bool clickZone)
@@ -56,7 +56,7 @@ internal static class Belt
             foreach (var r in q.GetComponentsInChildren<Renderer>(true)) r.enabled = true;
             q.transform.SetParent(panel, false);
             q.transform.localPosition = ModelLocal(o.transform) - mid;
-            q.transform.localRotation = Quaternion.Inverse(pT.rotation) * o.transform.rotation;
+            q.transform.localRotation = Quaternion.Inverse(model.rotation) * o.transform.rotation;
             // lossyScale works as the local scale because root, anchor and panel are never scaled.
             q.transform.localScale = o.transform.lossyScale;
             return q;
@@ -65,12 +65,12 @@ internal static class Belt
         // A dark bit of panel face, as a child of the switch; pos/scale in the switch's local space.
         public void DarkFace(Vector3 pos, Vector3 scale)
         {
-            var every = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            UnityEngine.Object.Destroy(every.GetComponent<Collider>());
-            every.transform.SetParent(anchor, false);
-            every.transform.localPosition = pos;
-            every.transform.localScale = scale;
-            every.GetComponent<Renderer>().sharedMaterial = black;
+            var face = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            UnityEngine.Object.Destroy(face.GetComponent<Collider>());
+            face.transform.SetParent(anchor, false);
+            face.transform.localPosition = pos;
+            face.transform.localScale = scale;
+            face.GetComponent<Renderer>().sharedMaterial = black;
         }
 
         // Top-level meshes only, hidden ones included.
@@ -177,10 +177,10 @@ internal static class Belt
     {
         // The belt exists only once unlocked, on the CompanyBuilding level with that scene loaded,
         // and outside the ship phase.
-        bool in_play = sor.unlockablesList.unlockables.Exists(u => u.unlockableName == "Conveyor Belt" && u.hasBeenUnlockedByPlayer)
+        bool inPlay = sor.unlockablesList.unlockables.Exists(u => u.unlockableName == Plugin.UpgradeName && u.hasBeenUnlockedByPlayer)
             && sor.currentLevel != null && sor.currentLevel.sceneName == "CompanyBuilding" && !sor.inShipPhase
             && SceneManager.GetSceneByName("CompanyBuilding").isLoaded;
-        if (!in_play)
+        if (!inPlay)
         {
             if (root) UnityEngine.Object.Destroy(root);
             // Leaving resets the belt to on and clears the saved flag, so the next landing saves
@@ -285,34 +285,34 @@ internal static class Belt
     {
         var dF = Flat(pts[1] - pts[0]).normalized;
 
-        var lifts = Resources.FindObjectsOfTypeAll<InteractTrigger>();
+        var triggers = Resources.FindObjectsOfTypeAll<InteractTrigger>();
         static bool HasTarget<T>(InteractTrigger t) => Enumerable.Range(0, t.onInteract.GetPersistentEventCount()).Any(i => t.onInteract.GetPersistentTarget(i) is T);
         // A button wired to the mine elevator is preferred, with one wired to the ship lights as
         // fallback; FindObjectsOfTypeAll also finds inactive ones.
-        var srcTrigger = lifts.FirstOrDefault(HasTarget<MineshaftElevatorController>) ?? lifts.FirstOrDefault(HasTarget<ShipLights>);
+        var srcTrigger = triggers.FirstOrDefault(HasTarget<MineshaftElevatorController>) ?? triggers.FirstOrDefault(HasTarget<ShipLights>);
         var where = ship.MultiplyPoint3x4(SwitchLocal);
         var rot = Quaternion.LookRotation(-dF);
         // A post for the panel to sit on.
-        var wall = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-        wall.transform.SetParent(root.transform);
+        var post = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+        post.transform.SetParent(root.transform);
         // A unit cylinder is 2 tall, so a scale of 0.6 gives a 1.2 post centred at 0.6, with its
         // top 1.2 above the spot.
-        wall.transform.position = where + Vector3.up * 1.2f / 2f;
-        wall.transform.localScale = new Vector3(0.15f, 0.6f, 0.15f);
-        wall.GetComponent<Renderer>().sharedMaterial = NewMat(new Color(0.6f, 0.55f, 0.1f), null); // yellow
+        post.transform.position = where + Vector3.up * 1.2f / 2f;
+        post.transform.localScale = new Vector3(0.15f, 0.6f, 0.15f);
+        post.GetComponent<Renderer>().sharedMaterial = NewMat(new Color(0.6f, 0.55f, 0.1f), null); // yellow
 
         // The post is placed before this check, so it stays even when no button is found.
         if (srcTrigger == null) { Debug.LogWarning("CompanyConveyor: no button found"); return; }
         var b = new PanelCopy();
         b.parts = FindPanelParts(srcTrigger);
         // The largest part is the panel's body.
-        var mesh = b.parts.OrderByDescending(p => Vector3.Scale(p.GetComponent<MeshFilter>().sharedMesh.bounds.size, p.transform.lossyScale).magnitude).FirstOrDefault();
-        if (mesh == null) { Debug.LogWarning("CompanyConveyor: elevator panel model not found"); return; }
-        b.pT = mesh.transform;
-        b.pScale = b.pT.lossyScale;
-        var pm = mesh.GetComponent<MeshFilter>().sharedMesh;
-        var pe = Abs(Vector3.Scale(pm.bounds.size, b.pScale));
-        b.mid = Vector3.Scale(pm.bounds.center, b.pScale);
+        var body = b.parts.OrderByDescending(p => Vector3.Scale(p.GetComponent<MeshFilter>().sharedMesh.bounds.size, p.transform.lossyScale).magnitude).FirstOrDefault();
+        if (body == null) { Debug.LogWarning("CompanyConveyor: elevator panel model not found"); return; }
+        b.model = body.transform;
+        b.modelScale = b.model.lossyScale;
+        var pm = body.GetComponent<MeshFilter>().sharedMesh;
+        var pe = Abs(Vector3.Scale(pm.bounds.size, b.modelScale));
+        b.mid = Vector3.Scale(pm.bounds.center, b.modelScale);
         // The panel's thinnest axis (0 = x, 1 = y, 2 = z) is its depth.
         var od = pe.x <= pe.y && pe.x <= pe.z ? 0 : pe.y <= pe.z ? 1 : 2;
         // The button tells which face of the panel is its front.
@@ -323,7 +323,7 @@ internal static class Belt
         // The front face's normal and the model's up, in the model's own space.
         var F = Vector3.zero;
         F[od] = sd;
-        var w = b.pT.InverseTransformDirection(Vector3.up);
+        var w = b.model.InverseTransformDirection(Vector3.up);
         w[od] = 0f;
         // If the panel lies flat, up projects to almost nothing, so another axis in the panel's
         // plane stands in.
@@ -367,12 +367,12 @@ internal static class Belt
         // sits recessed in it.
         center[od] = b.mid[od] - sd * pe[od] / 2f + sd * size[od] / 2f;
         var ds = size + Vector3.one * 2f * 0.02f;
-        var probe = center;
+        var backCenter = center;
         // Each face is 0.02 thick and centred 0.01 outside the box, so its inner side lies on the
         // box edge.
-        probe[od] -= sd * (size[od] / 2f + 0.01f);
+        backCenter[od] -= sd * (size[od] / 2f + 0.01f);
         var back = ds; back[od] = 0.02f;
-        b.DarkFace(probe, back);
+        b.DarkFace(backCenter, back);
         for (var j = 0; j < 3; j++)
             if (j != od)
                 foreach (var e in new[] { -1, 1 })
@@ -518,9 +518,9 @@ internal static class Belt
             var n = i + 1;
             // Only the top face gets v coordinates, one unit per 0.5 m and negative, so the
             // growing offset in Tick moves the stripes forward.
-            var u0 = -dist[i] / 0.5f;
-            var u1 = -dist[n] / 0.5f;
-            Quad(l[i] + upV, l[n] + upV, r[n] + upV, r[i] + upV, u0, u1, u1, u0);
+            var v0 = -dist[i] / 0.5f;
+            var v1 = -dist[n] / 0.5f;
+            Quad(l[i] + upV, l[n] + upV, r[n] + upV, r[i] + upV, v0, v1, v1, v0);
             Quad(r[i] + down, r[n] + down, l[n] + down, l[i] + down);
             Quad(r[i] + down, r[i] + upV, r[n] + upV, r[n] + down);
             Quad(l[n] + down, l[n] + upV, l[i] + upV, l[i] + down);
@@ -586,10 +586,10 @@ internal static class Belt
             // Each frame the item is pulled back by Min(1, 3·dt) of its sideways offset; at 60 fps
             // that is about 5%.
             var next = pos + dir * step - side * Mathf.Min(1f, 3f * Time.deltaTime);
-            var aT = Vector3.Dot(Flat(next - a), Flat(b - a)) / Flat(b - a).sqrMagnitude;
+            var nextT = Vector3.Dot(Flat(next - a), Flat(b - a)) / Flat(b - a).sqrMagnitude;
             // An item leaves the belt only past the end of the last segment; the end of an earlier
             // segment just hands it on to the next one.
-            if (seg == pts.Length - 2 && aT > 1f)
+            if (seg == pts.Length - 2 && nextT > 1f)
             {
                 obj.transform.position = b + dir * 1.05f + Vector3.up * 0.2f; // past the casing's own end
                 obj.FallToGround();
@@ -597,7 +597,7 @@ internal static class Belt
             }
             // The height follows the bed plus the item's own vertical offset, so items ride on the
             // surface.
-            next.y = Mathf.Lerp(a.y, b.y, Mathf.Clamp01(aT)) + obj.itemProperties.verticalOffset;
+            next.y = Mathf.Lerp(a.y, b.y, Mathf.Clamp01(nextT)) + obj.itemProperties.verticalOffset;
             obj.transform.position = next;
             if (obj.transform.parent != null)
             {
