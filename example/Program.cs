@@ -113,7 +113,7 @@ public static class Host
 
     static void Main()
     {
-        Console.WriteLine("J1 Plug-in load");
+        Console.WriteLine("Plug-in load");
         LoadPlugin();
         var config = Path.Combine(Paths.ConfigPath, "companyconveyor.cfg");
         Console.WriteLine($"  {config}:");
@@ -124,13 +124,13 @@ public static class Host
         var node = Terminal.terminalNodes.allKeywords.First(k => k.word == "buy").compatibleNouns.First(c => c.noun.word == "conveyor-belt").result;
         Console.WriteLine($"  unlockable #{node.shipUnlockableID}: {upgrade.unlockableName}, type {upgrade.unlockableType}, at most {upgrade.maxNumber}; \"buy conveyor-belt\" costs {node.itemCost}");
 
-        Console.WriteLine("J2 Terminal alias");
+        Console.WriteLine("Terminal alias");
         SetUpCompany();
         Frames(1);
         Console.WriteLine("  keywords: " + string.Join(", ", Terminal.terminalNodes.allKeywords.Select(k => k.word)));
         Console.WriteLine("  buy pairs: " + string.Join(", ", Terminal.terminalNodes.allKeywords.First(k => k.word == "buy").compatibleNouns.Select(c => $"{c.noun.word} -> node costing {c.result.itemCost}")));
 
-        Console.WriteLine("J3 The belt at the Company");
+        Console.WriteLine("The belt at the Company");
         Console.WriteLine($"  before the purchase: {(Belt ? "built" : "nothing built")}");
         Console.WriteLine("  buy conveyor: " + Buy("buy conveyor"));
         Terminal.groupCredits += 150;
@@ -143,7 +143,7 @@ public static class Host
         Frames(60);
         Console.WriteLine($"  stripes' offset {offset} -> {StripeOffset} in one second");
 
-        Console.WriteLine("J4 The landed position");
+        Console.WriteLine("The landed position");
         Console.WriteLine("  " + File.ReadAllLines(config).First(l => l.StartsWith("LandedShip")));
         var bed = BedCenter;
         Round.inShipPhase = true;
@@ -157,7 +157,7 @@ public static class Host
         Ship.position -= Vector3.up * 30f;
         Round.shipHasLanded = true;
 
-        Console.WriteLine("J5, J6 Riding");
+        Console.WriteLine("Riding");
         SetUpCrew();
         Player.transform.position = new Vector3(-7.58f, -2.2f, -9f);
         GrabbableObject[] items =
@@ -173,7 +173,7 @@ public static class Host
         Console.WriteLine("  after two seconds:");
         Show();
 
-        Console.WriteLine("J7 The switch");
+        Console.WriteLine("The switch");
         BeltSwitch.onInteract.Invoke(Player);
         var sent = Net.CustomMessagingManager.sent.Last();
         Frames(60);
