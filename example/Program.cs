@@ -103,6 +103,8 @@ public static class Host
         return item;
     }
 
+    public static string ConfigFile => Path.Combine(Paths.ConfigPath, "companyconveyor.cfg");
+    public static UnlockableItem Upgrade => Round.unlockablesList.unlockables.Single(u => u.unlockableName == "Conveyor Belt");
     public static GameObject Belt => GameObject.Find("CompanyConveyor");
     public static InteractTrigger BeltSwitch => Belt.GetComponentsInChildren<InteractTrigger>().Single();
     public static Material BedMaterial => Belt.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "Strip").sharedMaterial;
@@ -115,14 +117,12 @@ public static class Host
     {
         Console.WriteLine("Plug-in load");
         LoadPlugin();
-        var config = Path.Combine(Paths.ConfigPath, "companyconveyor.cfg");
-        Console.WriteLine($"  {config}:");
-        foreach (var line in File.ReadAllLines(config).Where(l => l.Contains('='))) Console.WriteLine("    " + line);
+        Console.WriteLine($"  {ConfigFile}:");
+        foreach (var line in File.ReadAllLines(ConfigFile).Where(l => l.Contains('='))) Console.WriteLine("    " + line);
         Console.WriteLine("  patched: " + string.Join(", ", Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains("companyconveyor")).Select(m => m.DeclaringType.Name + "." + m.Name)));
         SetUpGame(credits: 200);
-        var upgrade = Round.unlockablesList.unlockables.Single(u => u.unlockableName == "Conveyor Belt");
         var node = Terminal.terminalNodes.allKeywords.First(k => k.word == "buy").compatibleNouns.First(c => c.noun.word == "conveyor-belt").result;
-        Console.WriteLine($"  unlockable #{node.shipUnlockableID}: {upgrade.unlockableName}, type {upgrade.unlockableType}, at most {upgrade.maxNumber}; \"buy conveyor-belt\" costs {node.itemCost}");
+        Console.WriteLine($"  unlockable #{node.shipUnlockableID}: {Upgrade.unlockableName}, type {Upgrade.unlockableType}, at most {Upgrade.maxNumber}; \"buy conveyor-belt\" costs {node.itemCost}");
 
         Console.WriteLine("Terminal alias");
         SetUpCompany();
@@ -144,7 +144,7 @@ public static class Host
         Console.WriteLine($"  stripes' offset {offset} -> {StripeOffset} in one second");
 
         Console.WriteLine("The landed position");
-        Console.WriteLine("  " + File.ReadAllLines(config).First(l => l.StartsWith("LandedShip")));
+        Console.WriteLine("  " + File.ReadAllLines(ConfigFile).First(l => l.StartsWith("LandedShip")));
         var bed = BedCenter;
         Round.inShipPhase = true;
         Frames(1);

@@ -13,15 +13,15 @@ public class BeltTests
     public void BoughtBeltIsBuiltAtTheCompanyAndRemovedOnLeaving()
     {
         World.AtCompany();
-        World.Upgrade.hasBeenUnlockedByPlayer = false;
+        Host.Upgrade.hasBeenUnlockedByPlayer = false;
         Host.Frames(1);
         Assert.False(Host.Belt);
         Host.Terminal.groupCredits = 248;
         Host.Buy("buy conveyor");
-        Assert.Equal((false, 248), (World.Upgrade.hasBeenUnlockedByPlayer, Host.Terminal.groupCredits));
+        Assert.Equal((false, 248), (Host.Upgrade.hasBeenUnlockedByPlayer, Host.Terminal.groupCredits));
         Host.Terminal.groupCredits = 300;
         Host.Buy("buy conveyor");
-        Assert.Equal((true, 51), (World.Upgrade.hasBeenUnlockedByPlayer, Host.Terminal.groupCredits));
+        Assert.Equal((true, 51), (Host.Upgrade.hasBeenUnlockedByPlayer, Host.Terminal.groupCredits));
 
         Host.Frames(1);
         Assert.Equal(3, Host.BeltParts("Strip").Length);
@@ -43,7 +43,7 @@ public class BeltTests
     {
         Action[] offGate =
         {
-            () => World.Upgrade.hasBeenUnlockedByPlayer = false,
+            () => Host.Upgrade.hasBeenUnlockedByPlayer = false,
             () => Host.Round.currentLevel.sceneName = "Experimentation",
             () => SceneManager.UnloadSceneAsync("CompanyBuilding"),
             () => Host.Round.inShipPhase = true,

@@ -19,10 +19,10 @@ public class PluginTests
         Assert.Equal(2.75f, Plugin.Speed.Value);
         Assert.Contains("Speed = 2.75", World.ConfigAtLoad);
         Assert.Contains("LandedShip = 1,0,0,0,0,1,0,0,0,0,1,0,1.27146339,0.278438568,-7.5,1", World.ConfigAtLoad);
-        Assert.Equal((1, 1), (World.Upgrade.unlockableType, World.Upgrade.maxNumber));
+        Assert.Equal((1, 1), (Host.Upgrade.unlockableType, Host.Upgrade.maxNumber));
         var node = BuyPairs("conveyor-belt").Single().result;
         Assert.Equal(249, node.itemCost);
-        Assert.Same(World.Upgrade, Host.Round.unlockablesList.unlockables[node.shipUnlockableID]);
+        Assert.Same(Host.Upgrade, Host.Round.unlockablesList.unlockables[node.shipUnlockableID]);
         foreach (var patched in new[] { AccessTools.Method(typeof(StartOfRound), "Update"), AccessTools.Method(typeof(Terminal), "Start") })
             Assert.Contains("companyconveyor", Harmony.GetPatchInfo(patched).Owners);
     }

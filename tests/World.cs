@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using BepInEx;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -10,12 +9,11 @@ using Xunit;
 // The plug-in loads once per process, as in the game: every test shares the world that the example's own code sets up.
 static class World
 {
-    public static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "conveyor-tests-" + Guid.NewGuid());
     public static readonly string ConfigAtLoad;
 
     static World()
     {
-        Paths.ConfigPath = ConfigDir;
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "conveyor-tests-" + Guid.NewGuid());
         Host.LoadPlugin();
         ConfigAtLoad = Config;
         Host.SetUpGame(credits: 0);
@@ -26,8 +24,7 @@ static class World
 
     public static void Load() { } // the first call runs the static constructor
 
-    public static string Config => File.ReadAllText(Path.Combine(ConfigDir, "companyconveyor.cfg"));
-    public static UnlockableItem Upgrade => Host.Round.unlockablesList.unlockables.Single(u => u.unlockableName == "Conveyor Belt");
+    public static string Config => File.ReadAllText(Host.ConfigFile);
 
     // Back in the ship phase, which removes the belt and turns it on.
     public static void Leave()
@@ -40,7 +37,7 @@ static class World
     public static void AtCompany()
     {
         Leave();
-        Upgrade.hasBeenUnlockedByPlayer = true;
+        Host.Upgrade.hasBeenUnlockedByPlayer = true;
         Host.Round.currentLevel.sceneName = "CompanyBuilding";
         SceneManager.LoadScene("CompanyBuilding");
         Host.Round.inShipPhase = false;
