@@ -56,8 +56,9 @@ namespace Unity.Netcode
         // The host is a client too, so its message to all reaches its own handlers as well.
         public void SendNamedMessageToAll(string name, FastBufferWriter writer, NetworkDelivery delivery)
         {
-            sent.Add((name, null, writer.ToArray()));
-            Receive(name, self, writer.ToArray());
+            var data = writer.ToArray();
+            sent.Add((name, null, data));
+            Receive(name, self, data);
         }
 
         // A message that the transport brings from `sender`.
